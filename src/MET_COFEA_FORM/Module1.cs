@@ -1,0 +1,36 @@
+using System;
+using System.Windows.Forms;
+
+namespace MET_COFEA_FORM;
+
+internal partial class Module1
+{
+	[STAThread]
+	internal static int main(string[] args)
+	{
+		MainForm mainForm = null;
+		Application.EnableVisualStyles();
+		// Must run before the first window is created; Windows Forms throws if it is called after
+		// any control exists.
+		Application.SetCompatibleTextRenderingDefault(false);
+		MainForm form = new MainForm();
+		bool completed = false;
+		try
+		{
+			mainForm = form;
+			Application.Run(mainForm);
+			completed = true;
+		}
+		finally
+		{
+			// Disposes here only when Run threw; on normal exit the window is disposed once after
+			// the try block.
+			if (!completed)
+			{
+				((IDisposable)mainForm).Dispose();
+			}
+		}
+		((IDisposable)mainForm).Dispose();
+		return 0;
+	}
+}
