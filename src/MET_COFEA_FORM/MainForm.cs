@@ -1,0 +1,7 @@
+using System.Windows.Forms;
+
+namespace MET_COFEA_FORM;
+
+internal class MainForm : Form
+{
+}
