@@ -28,7 +28,7 @@ namespace CrtImplementationDetails
     /// </summary>
     internal struct LanguageSupport
     {
-        internal GCHandleCell _ErrorMessage;
+        internal GCHandleCell _StageMessage;
     }
 
     internal class ModuleLoadException : Exception
