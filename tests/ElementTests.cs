@@ -63,10 +63,10 @@ public unsafe class ElementTests
     public void StringsMarshalToNativeUtf16AndTheContextDisposesInOrder()
     {
         char* native;
-        using (new UnicodeStringMarshaler(&native, "Peak \u00e9"))
-        {
-            Assert.Equal("Peak \u00e9", new string(native));
-        }
+        var marshaler = new UnicodeStringMarshaler(&native, "Peak \u00e9");
+        Assert.Equal("Peak \u00e9", new string(native));
+        marshaler.Dispose();
+        marshaler.Dispose();
         char* none = native;
         new UnicodeStringMarshaler(&none, null).Dispose();
         Assert.True(none == null);
@@ -76,6 +76,7 @@ public unsafe class ElementTests
         context._clean_up_list.AddLast(new Recorder(order, 1));
         context._clean_up_list.AddLast("not disposable");
         context._clean_up_list.AddLast(new Recorder(order, 2));
+        context.Dispose();
         context.Dispose();
         Assert.Equal(new[] { 1, 2 }, order);
     }

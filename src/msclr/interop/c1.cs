@@ -18,7 +18,8 @@ namespace msclr.interop {
         private void DisposeTrackedObjects()
         {
             // Only tracked items that implement IDisposable are disposed, in the order they were
-            // added; all other items are skipped.
+            // added; all other items are skipped. The list is then emptied, so a second Dispose
+            // disposes nothing again.
             foreach (object item in _clean_up_list)
             {
                 IDisposable disposable = item as IDisposable;
@@ -27,6 +28,7 @@ namespace msclr.interop {
                     disposable.Dispose();
                 }
             }
+            _clean_up_list.Clear();
         }
 
         protected virtual void Dispose(bool disposing)
@@ -51,6 +53,7 @@ namespace msclr.interop {
             // Both paths free the same pointer through FreeNativeMemory.
             if (disposing) { Module1.FreeNativeMemory((void*)_ptr); }
             else { ReleasePointer(); }
+            _ptr = null;
         }
 
         public void Dispose() {
@@ -71,7 +74,7 @@ namespace msclr.interop {
             *_to_object = (char*)_ip.ToPointer();
         }
 
-        private void FreeMarshaledString() { if (_ip != IntPtr.Zero) { Marshal.FreeHGlobal(_ip); } }
+        private void FreeMarshaledString() { if (_ip != IntPtr.Zero) { Marshal.FreeHGlobal(_ip); _ip = IntPtr.Zero; } }
 
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool disposing) {
