@@ -532,10 +532,10 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe ValueType GetCookieValue()
+    internal static unsafe ValueType GetLockHandle()
     {
-        if (CookieHandle != null) {
-            IntPtr value = new IntPtr(CookieHandle);
+        if (LockHandle != null) {
+            IntPtr value = new IntPtr(LockHandle);
             return GCHandle.FromIntPtr(value);
         }
         return null;
@@ -543,15 +543,15 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void SetCookieValue(object value)
+    internal static unsafe void SetLockObject(object value)
     {
-        CookieHandle = null;
+        LockHandle = null;
         StoreLockHandle(value);
     }
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal static bool HasCookieValue()
+    internal static bool HasLockObject()
     {
         return GetLockObject() != null;
     }
@@ -560,9 +560,9 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static void IncrementInitDepth()
     {
-        if (!HasCookieValue())
+        if (!HasLockObject())
         {
-            SetCookieValue(new object());
+            SetLockObject(new object());
             InitDepth = 0;
         }
         InitDepth++;
@@ -597,7 +597,7 @@ internal partial class Module1
     internal static bool TryEnterLock()
     {
         bool value = false;
-        if (HasCookieValue()) {
+        if (HasLockObject()) {
             EnterLock();
             value = true;
         }
@@ -609,7 +609,7 @@ internal partial class Module1
     internal static bool TryExitLock()
     {
         bool value = false;
-        if (HasCookieValue()) {
+        if (HasLockObject()) {
             ExitLock();
             value = true;
         }
@@ -621,7 +621,7 @@ internal partial class Module1
     internal static bool BeginInitialize()
     {
         IncrementInitDepth();
-        return HasCookieValue();
+        return HasLockObject();
     }
 
     [SecurityCritical]

@@ -100,7 +100,7 @@ internal partial class Module1
     internal static CrtImplementationDetails.Progress.State ExportProgress;
     internal static CrtImplementationDetails.Progress.State ImportProgress;
     internal static CrtImplementationDetails.Progress.State SyncProgress;
-    internal static unsafe void* CookieHandle;
+    internal static unsafe void* LockHandle;
     internal static int InitDepth;
 
     // The at-exit lists: begin and end are stored encoded, and so is every entry.
@@ -193,21 +193,21 @@ internal partial class Module1
 
     internal static unsafe void* DecodePointer(void* pointer) { return (void*)((ulong)pointer ^ PointerCookie); }
 
-    internal static unsafe void StoreLockHandle(object value) { CookieHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer(); }
+    internal static unsafe void StoreLockHandle(object value) { LockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer(); }
 
     internal static object GetLockObject()
     {
-        ValueType cookie = GetCookieValue();
-        return cookie == null ? null : ((GCHandle)cookie).Target;
+        ValueType handle = GetLockHandle();
+        return handle == null ? null : ((GCHandle)handle).Target;
     }
 
     internal static unsafe void DestroyLockObject()
     {
-        ValueType cookie = GetCookieValue();
-        if (cookie != null)
+        ValueType handle = GetLockHandle();
+        if (handle != null)
         {
-            ((GCHandle)cookie).Free();
-            CookieHandle = null;
+            ((GCHandle)handle).Free();
+            LockHandle = null;
         }
     }
 

@@ -100,8 +100,8 @@ public unsafe class ModuleTests
     public void InitLockNestsAndLivesOnlyWhileTheDepthIsAboveZero()
     {
         int depth = Module1.InitDepth;
-        void* cookie = Module1.CookieHandle;
-        Module1.CookieHandle = null;
+        void* lockHandle = Module1.LockHandle;
+        Module1.LockHandle = null;
         Assert.False(Module1.TryEnterLock());
         Assert.True(Module1.BeginInitialize());
         Assert.True(Module1.BeginInitialize());
@@ -113,7 +113,7 @@ public unsafe class ModuleTests
         Assert.Null(Module1.GetLockObject());
         Assert.False(Module1.TryExitLock());
         Module1.InitDepth = depth;
-        Module1.CookieHandle = cookie;
+        Module1.LockHandle = lockHandle;
     }
 
     [Fact]
