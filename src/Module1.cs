@@ -184,122 +184,122 @@ internal partial class Module1
         finally { if (!ok) { delete((void*)ptr, (void*)_Ptr); } }
     }
 
-    internal static unsafe CppSQLite3Buffer* ResetBuffer(CppSQLite3Buffer* _Te)
+    internal static unsafe CppSQLite3Buffer* ResetBuffer(CppSQLite3Buffer* __this)
     {
         // Detaches the buffer without calling sqlite3_free, so a later ReleaseBuffer on this
         // object frees nothing.
-        _Te->mpBuf = null;
-        return _Te;
+        __this->mpBuf = null;
+        return __this;
     }
 
     internal static unsafe void FreeBuffer(CppSQLite3Buffer* __this)
     {
-        sbyte* _Xx = __this->mpBuf;
+        sbyte* buffer = __this->mpBuf;
         // The pointer is cleared after freeing, so a second call does nothing.
-        if (_Xx != null)
+        if (buffer != null)
         {
-            sqlite3_free(_Xx);
+            sqlite3_free(buffer);
             __this->mpBuf = null;
         }
     }
 
-    internal static unsafe void ReleaseBuffer(CppSQLite3Buffer* _Te)
+    internal static unsafe void ReleaseBuffer(CppSQLite3Buffer* __this)
     {
-        sbyte* _Xx = _Te->mpBuf;
-        if (_Xx != null)
+        sbyte* buffer = __this->mpBuf;
+        if (buffer != null)
         {
-            sqlite3_free(_Xx);
-            _Te->mpBuf = null;
+            sqlite3_free(buffer);
+            __this->mpBuf = null;
         }
     }
 
-    internal static unsafe void ClearBinary(CppSQLite3Binary* _Te) { ClearBinaryBuffer(_Te); }
+    internal static unsafe void ClearBinary(CppSQLite3Binary* __this) { ClearBinaryBuffer(__this); }
 
-    internal static unsafe byte* GetBlobByName(CppSQLite3Query* _Te, sbyte* szField, int* nLen)
+    internal static unsafe byte* GetBlobByName(CppSQLite3Query* __this, sbyte* szField, int* nLen)
     {
-        int nField = GetFieldIndex(_Te, szField);
-        return GetBlob(_Te, nField, nLen);
+        int nField = GetFieldIndex(__this, szField);
+        return GetBlob(__this, nField, nLen);
     }
 
-    internal static unsafe bool IsFieldNull(CppSQLite3Query* _Te, int nField) { return GetFieldDataType(_Te, nField) == SQLITE_NULL; }
+    internal static unsafe bool IsFieldNull(CppSQLite3Query* __this, int nField) { return GetFieldDataType(__this, nField) == SQLITE_NULL; }
 
-    internal static unsafe bool IsFieldNullByName(CppSQLite3Query* _Te, sbyte* szField)
+    internal static unsafe bool IsFieldNullByName(CppSQLite3Query* __this, sbyte* szField)
     {
-        int nField = GetFieldIndex(_Te, szField);
-        return GetFieldDataType(_Te, nField) == SQLITE_NULL;
+        int nField = GetFieldIndex(__this, szField);
+        return GetFieldDataType(__this, nField) == SQLITE_NULL;
     }
 
-    internal static unsafe int GetIntegerField(CppSQLite3Table* _Te, int nField, int nNullValue)
+    internal static unsafe int GetIntegerField(CppSQLite3Table* __this, int nField, int nNullValue)
     {
         // atoi takes the leading digits and yields 0 for non-numeric text, e.g. "12abc" gives 12
         // and "abc" gives 0. Only a real NULL returns nNullValue.
-        if (IsTableFieldNull(_Te, nField)) { return nNullValue; }
-        return atoi(GetTableFieldValue(_Te, nField));
+        if (IsTableFieldNull(__this, nField)) { return nNullValue; }
+        return atoi(GetTableFieldValue(__this, nField));
     }
 
-    internal static unsafe int GetIntegerFieldByName(CppSQLite3Table* _Te, sbyte* szField, int nNullValue)
+    internal static unsafe int GetIntegerFieldByName(CppSQLite3Table* __this, sbyte* szField, int nNullValue)
     {
-        if (IsTableFieldNull(_Te, szField)) { return nNullValue; }
-        return atoi(GetTableFieldValue(_Te, szField));
+        if (IsTableFieldNull(__this, szField)) { return nNullValue; }
+        return atoi(GetTableFieldValue(__this, szField));
     }
 
-    internal static unsafe double GetFloatField(CppSQLite3Table* _Te, int nField, double fNullValue)
+    internal static unsafe double GetFloatField(CppSQLite3Table* __this, int nField, double fNullValue)
     {
         // Same rule with atof, e.g. "3.5e2x" gives 350.
-        if (IsTableFieldNull(_Te, nField)) { return fNullValue; }
-        return atof(GetTableFieldValue(_Te, nField));
+        if (IsTableFieldNull(__this, nField)) { return fNullValue; }
+        return atof(GetTableFieldValue(__this, nField));
     }
 
-    internal static unsafe double GetFloatFieldByName(CppSQLite3Table* _Te, sbyte* szField, double fNullValue)
+    internal static unsafe double GetFloatFieldByName(CppSQLite3Table* __this, sbyte* szField, double fNullValue)
     {
-        if (IsTableFieldNull(_Te, szField)) { return fNullValue; }
-        return atof(GetTableFieldValue(_Te, szField));
+        if (IsTableFieldNull(__this, szField)) { return fNullValue; }
+        return atof(GetTableFieldValue(__this, szField));
     }
 
-    internal static unsafe sbyte* GetStringField(CppSQLite3Table* _Te, int nField, sbyte* szNullValue)
+    internal static unsafe sbyte* GetStringField(CppSQLite3Table* __this, int nField, sbyte* szNullValue)
     {
         // On NULL the caller's szNullValue is returned as is, and that may itself be a null
         // pointer.
-        if (IsTableFieldNull(_Te, nField)) { return szNullValue; }
-        return GetTableFieldValue(_Te, nField);
+        if (IsTableFieldNull(__this, nField)) { return szNullValue; }
+        return GetTableFieldValue(__this, nField);
     }
 
-    internal static unsafe sbyte* GetStringFieldByName(CppSQLite3Table* _Te, sbyte* szField, sbyte* szNullValue)
+    internal static unsafe sbyte* GetStringFieldByName(CppSQLite3Table* __this, sbyte* szField, sbyte* szNullValue)
     {
-        if (IsTableFieldNull(_Te, szField)) { return szNullValue; }
-        return GetTableFieldValue(_Te, szField);
+        if (IsTableFieldNull(__this, szField)) { return szNullValue; }
+        return GetTableFieldValue(__this, szField);
     }
 
-    internal static unsafe void BindStringByName(CppSQLite3Statement* _Te, sbyte* szParam, sbyte* szValue)
+    internal static unsafe void BindStringByName(CppSQLite3Statement* __this, sbyte* szParam, sbyte* szValue)
     {
         // The name is resolved to a position on every call; all the by-name binders share this
         // lookup.
-        int nParam = GetBindParameterIndex(_Te, szParam);
-        Bind(_Te, nParam, szValue);
+        int nParam = GetBindParameterIndex(__this, szParam);
+        Bind(__this, nParam, szValue);
     }
 
-    internal static unsafe void BindIntByName(CppSQLite3Statement* _Te, sbyte* szParam, int nValue)
+    internal static unsafe void BindIntByName(CppSQLite3Statement* __this, sbyte* szParam, int nValue)
     {
-        int nParam = GetBindParameterIndex(_Te, szParam);
-        Bind(_Te, nParam, nValue);
+        int nParam = GetBindParameterIndex(__this, szParam);
+        Bind(__this, nParam, nValue);
     }
 
-    internal static unsafe void BindDoubleByName(CppSQLite3Statement* _Te, sbyte* szParam, double dwValue)
+    internal static unsafe void BindDoubleByName(CppSQLite3Statement* __this, sbyte* szParam, double dValue)
     {
-        int nParam = GetBindParameterIndex(_Te, szParam);
-        Bind(_Te, nParam, dwValue);
+        int nParam = GetBindParameterIndex(__this, szParam);
+        Bind(__this, nParam, dValue);
     }
 
-    internal static unsafe void BindBlobByName(CppSQLite3Statement* _Te, sbyte* szParam, byte* blobValue, int nLen)
+    internal static unsafe void BindBlobByName(CppSQLite3Statement* __this, sbyte* szParam, byte* blobValue, int nLen)
     {
-        int nParam = GetBindParameterIndex(_Te, szParam);
-        Bind(_Te, nParam, blobValue, nLen);
+        int nParam = GetBindParameterIndex(__this, szParam);
+        Bind(__this, nParam, blobValue, nLen);
     }
 
-    internal static unsafe void BindNullByName(CppSQLite3Statement* _Te, sbyte* szParam)
+    internal static unsafe void BindNullByName(CppSQLite3Statement* __this, sbyte* szParam)
     {
-        int nParam = GetBindParameterIndex(_Te, szParam);
-        BindNull(_Te, nParam);
+        int nParam = GetBindParameterIndex(__this, szParam);
+        BindNull(__this, nParam);
     }
 
     /// <summary>
@@ -364,18 +364,18 @@ internal partial class Module1
     internal static void ResetSyncProgress() { SyncProgress = CrtImplementationDetails.Progress.State.Uninitialized; }
 
     [SecurityCritical]
-    internal static unsafe void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* appDomainResetData)
+    internal static unsafe void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* languageSupport)
     {
         // The stage message is set before the work, so a failure inside it reports this stage.
-        SetHandleTarget((GCHandleCell*)appDomainResetData, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetHandleTarget((GCHandleCell*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         DoDefaultDomainInitialization();
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void RegisterUnloadEvents(CrtImplementationDetails.LanguageSupport* threadLocalData)
+    internal static unsafe void RegisterUnloadEvents(CrtImplementationDetails.LanguageSupport* languageSupport)
     {
-        SetHandleTarget((GCHandleCell*)threadLocalData, "The C++ module failed to load during registration for the unload events.\n");
+        SetHandleTarget((GCHandleCell*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
         // OnProcessExit acts only once UnloadRegistered is nonzero.
         RegisterUninitializer(new EventHandler(OnProcessExit));
     }
@@ -424,7 +424,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     [SecurityCritical]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-    internal static unsafe void CleanupOnFailure(CrtImplementationDetails.LanguageSupport* threadLocalData, Exception innerException)
+    internal static unsafe void CleanupOnFailure(CrtImplementationDetails.LanguageSupport* languageSupport, Exception innerException)
     {
         try
         {
@@ -443,22 +443,22 @@ internal partial class Module1
     }
 
     [SecurityCritical]
-    internal static unsafe CrtImplementationDetails.LanguageSupport* AttachHandle(CrtImplementationDetails.LanguageSupport* appDomainResetData)
+    internal static unsafe CrtImplementationDetails.LanguageSupport* AttachHandle(CrtImplementationDetails.LanguageSupport* languageSupport)
     {
-        AllocHandle((GCHandleCell*)appDomainResetData);
-        return appDomainResetData;
+        AllocHandle((GCHandleCell*)languageSupport);
+        return languageSupport;
     }
 
     [SecurityCritical]
-    internal static unsafe void ReleaseHandle(CrtImplementationDetails.LanguageSupport* appDomainResetData)
+    internal static unsafe void ReleaseHandle(CrtImplementationDetails.LanguageSupport* languageSupport)
     {
-        FreeHandle((GCHandleCell*)appDomainResetData);
+        FreeHandle((GCHandleCell*)languageSupport);
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-    internal static unsafe void TryLoadModule(CrtImplementationDetails.LanguageSupport* appDomainResetData)
+    internal static unsafe void TryLoadModule(CrtImplementationDetails.LanguageSupport* languageSupport)
     {
         bool initializedAppDomain = false;
         // The count increment sits in the finally of an empty try, so a thread abort cannot
@@ -469,7 +469,7 @@ internal partial class Module1
         {
             // The handle cell holds the message for the current load stage. Later stages overwrite
             // it, so the exception thrown below names the last stage reached.
-            SetHandleTarget((GCHandleCell*)appDomainResetData, "The C++ module failed to load.\n");
+            SetHandleTarget((GCHandleCell*)languageSupport, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -479,53 +479,53 @@ internal partial class Module1
                 Interlocked.Increment(ref AppDomainCount);
                 initializedAppDomain = true;
             }
-            InitializeLanguageSupport(appDomainResetData);
+            InitializeLanguageSupport(languageSupport);
         }
         catch (Exception innerException)
         {
             if (initializedAppDomain) {
-                CleanupOnFailure(appDomainResetData, innerException);
+                CleanupOnFailure(languageSupport, innerException);
             }
-            ThrowLoadFailureWithInner(GetHandleTarget((GCHandleCell*)appDomainResetData), innerException);
+            ThrowLoadFailureWithInner(GetHandleTarget((GCHandleCell*)languageSupport), innerException);
         }
     }
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal static unsafe GCHandleCell* AllocHandle(GCHandleCell* _Arg0)
+    internal static unsafe GCHandleCell* AllocHandle(GCHandleCell* cell)
     {
         // This is a normal handle with no target; SetHandleTarget later stores a stage message
         // string in it.
         IntPtr val = (IntPtr)GCHandle.Alloc(null);
-        *(void**)_Arg0 = val.ToPointer();
-        return _Arg0;
+        *(void**)cell = val.ToPointer();
+        return cell;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe void FreeHandle(GCHandleCell* _Arg0)
+    internal static unsafe void FreeHandle(GCHandleCell* cell)
     {
         // The cell is zeroed after Free, so the released handle value is not used again.
-        IntPtr val = new IntPtr(*(long*)_Arg0);
+        IntPtr val = new IntPtr(*(long*)cell);
         GCHandle val2 = (GCHandle)val;
         val2.Free();
-        *(long*)_Arg0 = 0L;
+        *(long*)cell = 0L;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe GCHandleCell* SetHandleTarget(GCHandleCell* _Arg0, string t)
+    internal static unsafe GCHandleCell* SetHandleTarget(GCHandleCell* cell, string target)
     {
-        IntPtr val = new IntPtr(*(long*)_Arg0);
+        IntPtr val = new IntPtr(*(long*)cell);
         GCHandle val2 = (GCHandle)val;
-        val2.Target = t;
-        return _Arg0;
+        val2.Target = target;
+        return cell;
     }
 
     [SecuritySafeCritical]
-    internal static unsafe string GetHandleTarget(GCHandleCell* _Arg0)
+    internal static unsafe string GetHandleTarget(GCHandleCell* cell)
     {
-        IntPtr val = new IntPtr(*(long*)_Arg0);
+        IntPtr val = new IntPtr(*(long*)cell);
         GCHandle val2 = (GCHandle)val;
         return (string)val2.Target;
     }
