@@ -15,7 +15,6 @@ internal partial class Module1
 
     internal static unsafe void CopyAlignGroup(std.AlignGroupAllocator* _Al, Chromatogram_Peak_Group_Compound_Align* _Ptr, Chromatogram_Peak_Group_Compound_Align* _V0)
     {
-        Chromatogram_Peak_Group_Compound_Align* ptr = _Ptr;
         bool ok = false;
         // A null target constructs nothing and counts as success. If the copy throws, ok stays
         // false and the storage at _Ptr is handed to delete before the exception propagates.
@@ -28,12 +27,11 @@ internal partial class Module1
                 ok = true;
             }
         }
-        finally { if (!ok) { delete((void*)ptr, (void*)_Ptr); } }
+        finally { if (!ok) { delete(_Ptr, _Ptr); } }
     }
 
     internal static unsafe void CopyAdductConfigure(std.AdductConfigAllocator* _Al, adduct_configure_node* _Ptr, adduct_configure_node* _V0)
     {
-        adduct_configure_node* ptr = _Ptr;
         bool ok = false;
         try
         {
@@ -45,7 +43,7 @@ internal partial class Module1
                 ok = true;
             }
         }
-        finally { if (!ok) { delete((void*)ptr, (void*)_Ptr); } }
+        finally { if (!ok) { delete(_Ptr, _Ptr); } }
     }
 
     /// <summary>
@@ -60,7 +58,6 @@ internal partial class Module1
 
     internal static unsafe void ConstructDoubleFromFloat(std.DoubleAllocator* _Al, double* _Ptr, float* _V0)
     {
-        double* ptr = _Ptr;
         bool ok = false;
         try
         {
@@ -69,16 +66,15 @@ internal partial class Module1
             if (_Ptr == null) { ok = true; }
             else
             {
-                *_Ptr = (double)*_V0;
+                *_Ptr = *_V0;
                 ok = true;
             }
         }
-        finally { if (!ok) { delete((void*)ptr, (void*)_Ptr); } }
+        finally { if (!ok) { delete(_Ptr, _Ptr); } }
     }
 
     internal static unsafe void ConstructFloatFromDouble(std.FloatAllocator* _Al, float* _Ptr, double* _V0)
     {
-        float* ptr = _Ptr;
         bool ok = false;
         try
         {
@@ -91,7 +87,7 @@ internal partial class Module1
                 ok = true;
             }
         }
-        finally { if (!ok) { delete((void*)ptr, (void*)_Ptr); } }
+        finally { if (!ok) { delete(_Ptr, _Ptr); } }
     }
 
     internal static unsafe Chromatogram_Peak_Group* AddressOfPeakGroup(Chromatogram_Peak_Group* _Arg) { return _Arg; }
@@ -118,23 +114,21 @@ internal partial class Module1
 
     internal static unsafe void ConstructDoubleFromFloatAlt(std.DoubleAllocatorAlt* _Al, double* _Ptr, float* _V0)
     {
-        double* ptr = _Ptr;
         bool ok = false;
         try
         {
             if (_Ptr == null) { ok = true; }
             else
             {
-                *_Ptr = (double)*_V0;
+                *_Ptr = *_V0;
                 ok = true;
             }
         }
-        finally { if (!ok) { delete((void*)ptr, (void*)_Ptr); } }
+        finally { if (!ok) { delete(_Ptr, _Ptr); } }
     }
 
     internal static unsafe void ConstructFloatFromDoubleAlt(std.FloatAllocatorAlt* _Al, float* _Ptr, double* _V0)
     {
-        float* ptr = _Ptr;
         bool ok = false;
         try
         {
@@ -145,7 +139,7 @@ internal partial class Module1
                 ok = true;
             }
         }
-        finally { if (!ok) { delete((void*)ptr, (void*)_Ptr); } }
+        finally { if (!ok) { delete(_Ptr, _Ptr); } }
     }
 
     internal static unsafe sbyte** AddressOfStringPointer(sbyte** _Arg) { return _Arg; }
@@ -154,23 +148,21 @@ internal partial class Module1
 
     internal static unsafe void AssignDoubleFromFloat(std.DoubleAllocatorAlt* _Al, double* _Ptr, float* _V0)
     {
-        double* ptr = _Ptr;
         bool ok = false;
         try
         {
             if (_Ptr == null) { ok = true; }
             else
             {
-                *_Ptr = (double)*_V0;
+                *_Ptr = *_V0;
                 ok = true;
             }
         }
-        finally { if (!ok) { delete((void*)ptr, (void*)_Ptr); } }
+        finally { if (!ok) { delete(_Ptr, _Ptr); } }
     }
 
     internal static unsafe void AssignFloatFromDouble(std.FloatAllocatorAlt* _Al, float* _Ptr, double* _V0)
     {
-        float* ptr = _Ptr;
         bool ok = false;
         try
         {
@@ -181,7 +173,7 @@ internal partial class Module1
                 ok = true;
             }
         }
-        finally { if (!ok) { delete((void*)ptr, (void*)_Ptr); } }
+        finally { if (!ok) { delete(_Ptr, _Ptr); } }
     }
 
     internal static unsafe CppSQLite3Buffer* ResetBuffer(CppSQLite3Buffer* __this)
@@ -496,8 +488,8 @@ internal partial class Module1
     {
         // This is a normal handle with no target; SetHandleTarget later stores a stage message
         // string in it.
-        IntPtr val = (IntPtr)GCHandle.Alloc(null);
-        *(void**)cell = val.ToPointer();
+        IntPtr handle = (IntPtr)GCHandle.Alloc(null);
+        *(void**)cell = handle.ToPointer();
         return cell;
     }
 
@@ -506,9 +498,8 @@ internal partial class Module1
     internal static unsafe void FreeHandle(GCHandleCell* cell)
     {
         // The cell is zeroed after Free, so the released handle value is not used again.
-        IntPtr val = new IntPtr(*(long*)cell);
-        GCHandle val2 = (GCHandle)val;
-        val2.Free();
+        GCHandle handle = (GCHandle)new IntPtr(*(long*)cell);
+        handle.Free();
         *(long*)cell = 0L;
     }
 
@@ -516,18 +507,16 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe GCHandleCell* SetHandleTarget(GCHandleCell* cell, string target)
     {
-        IntPtr val = new IntPtr(*(long*)cell);
-        GCHandle val2 = (GCHandle)val;
-        val2.Target = target;
+        GCHandle handle = (GCHandle)new IntPtr(*(long*)cell);
+        handle.Target = target;
         return cell;
     }
 
     [SecuritySafeCritical]
     internal static unsafe string GetHandleTarget(GCHandleCell* cell)
     {
-        IntPtr val = new IntPtr(*(long*)cell);
-        GCHandle val2 = (GCHandle)val;
-        return (string)val2.Target;
+        GCHandle handle = (GCHandle)new IntPtr(*(long*)cell);
+        return (string)handle.Target;
     }
 
     [DebuggerStepThrough]
@@ -535,8 +524,7 @@ internal partial class Module1
     internal static unsafe ValueType GetLockHandle()
     {
         if (LockHandle != null) {
-            IntPtr value = new IntPtr(LockHandle);
-            return GCHandle.FromIntPtr(value);
+            return GCHandle.FromIntPtr(new IntPtr(LockHandle));
         }
         return null;
     }
@@ -641,7 +629,7 @@ internal partial class Module1
             IntPtr memory = Marshal.AllocHGlobal(256);
             // The begin pointer is stored in encoded form and has to be decoded before it is
             // followed.
-            __onexitbegin_m = (delegate*<void>*)EncodePointer(memory.ToPointer());
+            __onexitbegin_m = EncodePointer(memory.ToPointer());
             __onexitend_m = __onexitbegin_m;
             // With 8-byte function pointers, 32 entries fill exactly the 256 bytes allocated. The
             // end pointer starts equal to the begin pointer, which means the list is empty.
@@ -660,7 +648,7 @@ internal partial class Module1
         // every call, and the result is 1 either way.
         if (BeginInitialize() == lockShouldBeReleased) {
             IntPtr memory = Marshal.AllocHGlobal(256);
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(memory.ToPointer());
+            __onexitbegin_app_domain = EncodePointer(memory.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32ul;
         }
@@ -678,7 +666,7 @@ internal partial class Module1
                 // before the current node is destroyed and freed. An empty list does nothing.
                 FacetListHead = *(std._Fac_node**)FacetListHead;
                 DestroyFacetNode(_Ptr);
-                delete((void*)_Ptr);
+                delete(_Ptr);
             } while (FacetListHead != null);
         }
     }
@@ -688,7 +676,7 @@ internal partial class Module1
         DestroyFacetNode(__this);
         // Bit 0 of _Flags asks for the storage to be freed as well. Without it the node is only
         // destroyed, and the pointer is returned either way.
-        if ((_Flags & 1u) != 0u) { delete((void*)__this); }
+        if ((_Flags & 1u) != 0u) { delete(__this); }
         return __this;
     }
 
@@ -708,7 +696,7 @@ internal partial class Module1
     internal static unsafe delegate*<void*> ResolveMethodPointer(delegate*<void*> methodToken)
     {
         ModuleHandle moduleHandle = GetThisModuleHandle();
-        RuntimeMethodHandle methodHandle = moduleHandle.ResolveMethodHandle((int)(nint)methodToken);
+        RuntimeMethodHandle methodHandle = moduleHandle.ResolveMethodHandle((int)methodToken);
         IntPtr functionPointer = methodHandle.GetFunctionPointer();
         return (delegate*<void*>)functionPointer.ToPointer();
     }

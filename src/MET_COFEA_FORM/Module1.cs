@@ -8,16 +8,14 @@ internal partial class Module1
 	[STAThread]
 	internal static int main(string[] args)
 	{
-		MainForm mainForm = null;
 		Application.EnableVisualStyles();
 		// Must run before the first window is created; Windows Forms throws if it is called after
 		// any control exists.
 		Application.SetCompatibleTextRenderingDefault(false);
-		MainForm form = new MainForm();
+		MainForm mainForm = new MainForm();
 		bool completed = false;
 		try
 		{
-			mainForm = form;
 			Application.Run(mainForm);
 			completed = true;
 		}
@@ -27,10 +25,10 @@ internal partial class Module1
 			// the try block.
 			if (!completed)
 			{
-				((IDisposable)mainForm).Dispose();
+				mainForm.Dispose();
 			}
 		}
-		((IDisposable)mainForm).Dispose();
+		mainForm.Dispose();
 		return 0;
 	}
 }

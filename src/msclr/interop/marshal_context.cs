@@ -46,12 +46,12 @@ namespace msclr.interop {
     internal class NativeBufferHandle : context_node_base, IDisposable {
         private unsafe sbyte* _ptr;
 
-        private unsafe void ReleasePointer() { Module1.FreeNativeMemory((void*)_ptr); }
+        private unsafe void ReleasePointer() { Module1.FreeNativeMemory(_ptr); }
 
         [HandleProcessCorruptedStateExceptions]
         protected virtual unsafe void Dispose(bool disposing) {
             // Both paths free the same pointer through FreeNativeMemory.
-            if (disposing) { Module1.FreeNativeMemory((void*)_ptr); }
+            if (disposing) { Module1.FreeNativeMemory(_ptr); }
             else { ReleasePointer(); }
             _ptr = null;
         }
@@ -69,8 +69,7 @@ namespace msclr.interop {
             // The string is copied into unmanaged UTF-16 memory, and the caller's pointer stays
             // valid only until Dispose. A null string yields IntPtr.Zero, so the caller gets a
             // null pointer and there is nothing to free.
-            IntPtr ip = Marshal.StringToHGlobalUni(_from_object);
-            _ip = ip;
+            _ip = Marshal.StringToHGlobalUni(_from_object);
             *_to_object = (char*)_ip.ToPointer();
         }
 
